@@ -49,7 +49,7 @@ namespace OutOfBoundsItemsFixAgain
             var harmony = new Harmony(Guid);
             // Only the attributed methods of this class are patched, and two are expected. The log
             // reports the actual count so that a failed patch shows up.
-            harmony.PatchAll(typeof(Plugin));
+            harmony.CreateClassProcessor(typeof(Plugin)).Patch();
             Log.LogInfo($"Loaded. Patched {harmony.GetPatchedMethods().Count()} of 2 methods. Debug logging {(DebugLogging.Value ? "on" : "off")}.");
 
             // The presence check comes before the call, so Register, and with it the Risk Of

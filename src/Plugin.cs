@@ -18,8 +18,8 @@ using UnityEngine.Networking;
 
 namespace OutOfBoundsItemsFixAgain
 {
-    [BepInPlugin(Guid, "OutOfBoundsItemsFixAgain", "1.0.3")]
-    [BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInPlugin(Guid, Name, Version)]
+    [BepInDependency(RiskOfOptionsCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "com.Torvitia.OutOfBoundsItemsFixAgain";

@@ -231,9 +231,8 @@ namespace OutOfBoundsItemsFixAgain
 
         private static Sprite LoadIcon()
         {
-            var type = typeof(RiskOfOptionsCompat);
             // The embedded resource must be named exactly icon.png. Without it no icon is set.
-            using var stream = type.Assembly.GetManifestResourceStream("icon.png");
+            using var stream = typeof(RiskOfOptionsCompat).Assembly.GetManifestResourceStream("icon.png");
             if (stream == null)
                 return null;
             var bytes = new byte[stream.Length];

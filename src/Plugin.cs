@@ -30,7 +30,7 @@ namespace OutOfBoundsItemsFixAgain
         /// Set in Awake, together with DebugLogging. Trace and Rescue read both, so neither may run
         /// before Awake.
         /// </summary>
-        internal static new BepInEx.Logging.ManualLogSource Log;
+        internal static BepInEx.Logging.ManualLogSource Log;
         internal static BepInEx.Configuration.ConfigEntry<bool> DebugLogging;
 
         /// <summary>
